@@ -1,0 +1,212 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Controls;
+using System.Xml;
+
+namespace WebServerWpf_1
+{
+    //##################################################################################################
+    class TwUtilClass
+    {
+        //-------------------------------------------------------
+        public static bool GetKeyWordsFromXML(string XmlFileMitPfad, List<SpeechMainWordClass> SpeechMainWordList)
+        {
+            /*
+            <MessageWords_WinPLC7V5 Xml_Version="1">
+                <WS7V5_Message_Category Name="WS7System_Alarme">
+                    <WS7V5_MainWord_Item>
+                        <LParam>7</LParam>
+                        <WParam>100</WParam>
+                        <Min>500</Min>
+                        <Max>512</Max>
+                        <WS7V5_Message>Alarm Zeitstempel-Passende Zeitstempel nicht gefunden</WS7V5_Message>
+                        <WS7V5_MainWord>Bedieneralarm</WS7V5_MainWord>
+                        <WS7V5_MainWord>Alarm</WS7V5_MainWord>
+                        <WS7V5_MainWord>Meldung</WS7V5_MainWord>
+                    </WS7V5_MainWord_Item>                
+                </WS7V5_Message_Category>
+            </MessageWords_WinPLC7V5>
+            */
+            var AppPath = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            // If the file is missing, the list is not touched.
+            if (System.IO.File.Exists(XmlFileMitPfad) == false)
+            {                
+                return false;
+            }
+            
+            //-------------------------------------------------------
+            XmlDocument XmlDoc = new XmlDocument();
+            // This is outside the try, so malformed XML throws the XmlException unwrapped.
+            XmlDoc.Load(XmlFileMitPfad);
+
+            #region StringdefeintionHP1SpeechMessageWords.xml
+            string XmlNodeItemAsNameStr = "MessageWords_WinPLC7V5";
+            string NodeName_WS7V5_Message = "WS7V5_Message";
+            string NodeName_WS7V5_MainWord = "WS7V5_MainWord";
+            string NodeName_WParam = "WParam";
+            string NodeName_LParam = "LParam";
+            string NodeName_Min = "Min";
+            string NodeName_Max = "Max";
+            #endregion
+
+            uint RetUintValue = 0;
+
+            try
+            {
+                // This selects only a document root with this exact name. Any other root adds no
+                // entries, yet the method still returns true.
+                foreach (XmlNode XmlNodeItem in XmlDoc.SelectNodes(XmlNodeItemAsNameStr))  //MessageWords_WinPLC7V5
+                {
+                    foreach (XmlNode XmlNodeIn in XmlNodeItem.ChildNodes)
+                    {
+                        foreach (XmlNode XmlNodeInIn in XmlNodeIn.ChildNodes)
+                        {
+                            // Reset for each item. LParam, WParam, Min and Max are used only once
+                            // a MainWord or Message has come earlier in the same item, so in the
+                            // sample layout they are skipped.
+                            bool MainWordGefunden = false;
+                            foreach (XmlNode XmlNode in XmlNodeInIn.ChildNodes)
+                            {
+                                if (NodeName_WS7V5_MainWord == XmlNode.Name)
+                                {
+                                    // Each MainWord adds its own entry, so one item with three
+                                    // MainWords gives three entries. Later values in that item go
+                                    // only to the newest of them.
+                                    SpeechMainWordList.Add(new SpeechMainWordClass());
+                                    SpeechMainWordList[SpeechMainWordList.Count() - 1].MainWordStr = XmlNode.InnerText;
+                                    MainWordGefunden = true;
+                                }
+                                else if (NodeName_WS7V5_Message == XmlNode.Name)
+                                {
+                                    // Message text goes on the entry added last, so in the file it
+                                    // must follow the MainWord it belongs to.
+                                    SpeechMainWordList[SpeechMainWordList.Count() - 1].MessageWordStr = XmlNode.InnerText;
+                                    MainWordGefunden = true;
+                                }
+                                else if (NodeName_LParam == XmlNode.Name)
+                                {
+                                    if (MainWordGefunden != false)
+                                    {
+                                        // If the text is not a valid uint (empty, negative, too
+                                        // large), the field keeps its earlier value.
+                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                        {
+                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].LParam = RetUintValue;
+                                        }
+                                    }
+                                }
+                                else if (NodeName_WParam == XmlNode.Name)
+                                {
+                                    if (MainWordGefunden != false)
+                                    {
+                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                        {
+                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].WParam = RetUintValue;
+                                        }
+                                    }
+                                }
+                                else if (NodeName_Min == XmlNode.Name)
+                                {
+                                    if (MainWordGefunden != false)
+                                    {
+                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                        {
+                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].BereichMin = RetUintValue;
+                                        }
+                                    }
+                                }
+                                else if (NodeName_Max == XmlNode.Name)
+                                {                                    
+                                    if (MainWordGefunden != false)
+                                    {
+                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                        {
+                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].BereichMax = RetUintValue;
+                                        }
+                                    }                              
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            catch (System.Exception Ex)
+            {
+                // Only the message is kept, with the file path in front. The original exception
+                // type is lost.
+                throw new System.Exception("Error - " + XmlFileMitPfad + ": " + Ex.Message);
+            }
+
+            // Entries are appended to the caller's list and it is never cleared, so calling twice
+            // adds duplicates.
+            return true;
+        }
+
+        //------------------------------------------------------------------------
+        public static void GetApplicationHandle(string ApplicationSubStr, out System.IntPtr Handle) 
+        {
+            // If nothing matches, the handle stays Zero.
+            Handle = (System.IntPtr)System.IntPtr.Zero;            
+            var Processes = System.Diagnostics.Process.GetProcesses();            
+            for (int Index = 0; Index < Processes.Length; Index++)
+            {
+                // Processes without a main window are skipped before the title is checked.
+                if ((System.IntPtr)Processes[Index].MainWindowHandle != (System.IntPtr)0)
+                {
+                    // The match is a case-sensitive substring. The first matching process in
+                    // enumeration order wins.
+                    if (Processes[Index].MainWindowTitle.Contains(ApplicationSubStr))
+                    {
+                        Handle = Processes[Index].MainWindowHandle;
+                        return;
+                    }
+                }
+            }
+        }
+
+        //------------------------------------------------------------------------
+        public static void GetWinSPSApplicationHandle(out System.IntPtr Handle)
+        {
+            // "WinSPS-S7" is tried first. "WinPLC7" is checked only when no window title contains
+            // the first string.
+            GetApplicationHandle("WinSPS-S7", out Handle);
+            if (Handle == (System.IntPtr)System.IntPtr.Zero)
+            {
+                GetApplicationHandle("WinPLC7", out Handle);
+            }
+        }
+
+        /// <summary>
+        /// Gives the character index of the first run of digits, or -1 if there are none. For
+        /// example, "Alarm 512" gives 6.
+        /// </summary>
+        public static int GetIndexErsteZahlImString(string Str)
+        {
+            System.Text.RegularExpressions.Regex regex
+                = new System.Text.RegularExpressions.Regex(@"\d+");
+            System.Text.RegularExpressions.Match match = regex.Match(Str);
+            if (match.Success == true)
+            {
+                return match.Index;
+            }
+
+            return -1;
+        }
+    }
+
+    //------------------------------------------------------------------------
+    public enum SPEECH_LISTBOX_AKTION
+    {
+        Clear = 100,
+        Add = 101,        
+    }
+
+    //--------------------------------------------------------------------------
+    enum TEXTAUSGABE_TYPE
+    {
+        Debug = 100,
+        UserMessageBoxMeldung = 101,
+        UserListBoxMeldung = 102,
+    }
+}
