@@ -98,5 +98,21 @@ namespace WebServerWpf_1.Tests
             Eintrag.BereichMin = 5;
             Assert.Equal("DB", Eintrag.ToString());
         }
+
+        [Theory]
+        [InlineData("MessageWords_DE.xml", "Baustein")]
+        [InlineData("MessageWords_EN.xml", "Block")]
+        public void ShippedKeyWordLists_HoldTheRangedEntry(string Datei, string MainWord)
+        {
+            var Liste = new List<SpeechMainWordClass>();
+
+            Assert.True(TwUtilClass.GetKeyWordsFromXML(Path.Combine(AppContext.BaseDirectory, Datei), Liste));
+
+            SpeechMainWordClass Eintrag = Liste.Find(x => x.MainWordStr == MainWord);
+            Assert.NotNull(Eintrag);
+            Assert.True(Eintrag.BereichMin < Eintrag.BereichMax);
+            Assert.True(Eintrag.LParam > 0);
+            Assert.NotEqual(string.Empty, Eintrag.MessageWordStr);
+        }
     }
 }
