@@ -172,6 +172,7 @@ namespace WebServerWpf_1
             SpeechMainWordClassObCollection.Clear();
 
             InitializeComponent();
+            TrayIconInit();
 
             listBoxMeldungen.Items.Clear();
             if (comboBoxNetzwerkAdapter2.Items.Count > 0)
