@@ -61,70 +61,61 @@ namespace WebServerWpf_1
                     {
                         foreach (XmlNode XmlNodeInIn in XmlNodeIn.ChildNodes)
                         {
-                            // Reset for each item. LParam, WParam, Min and Max are used only once
-                            // a MainWord or Message has come earlier in the same item, so in the
-                            // sample layout they are skipped.
-                            bool MainWordGefunden = false;
+                            // Message, LParam, WParam, Min and Max belong to the whole item, in
+                            // any order, and go to every entry that its MainWords add.
+                            SpeechMainWordClass ItemWerte = new SpeechMainWordClass();
+                            int ErsterEintragIndex = SpeechMainWordList.Count();
                             foreach (XmlNode XmlNode in XmlNodeInIn.ChildNodes)
                             {
                                 if (NodeName_WS7V5_MainWord == XmlNode.Name)
                                 {
                                     // Each MainWord adds its own entry, so one item with three
-                                    // MainWords gives three entries. Later values in that item go
-                                    // only to the newest of them.
+                                    // MainWords gives three entries.
                                     SpeechMainWordList.Add(new SpeechMainWordClass());
                                     SpeechMainWordList[SpeechMainWordList.Count() - 1].MainWordStr = XmlNode.InnerText;
-                                    MainWordGefunden = true;
                                 }
                                 else if (NodeName_WS7V5_Message == XmlNode.Name)
                                 {
-                                    // Message text goes on the entry added last, so in the file it
-                                    // must follow the MainWord it belongs to.
-                                    SpeechMainWordList[SpeechMainWordList.Count() - 1].MessageWordStr = XmlNode.InnerText;
-                                    MainWordGefunden = true;
+                                    ItemWerte.MessageWordStr = XmlNode.InnerText;
                                 }
                                 else if (NodeName_LParam == XmlNode.Name)
                                 {
-                                    if (MainWordGefunden != false)
+                                    // If the text is not a valid uint (empty, negative, too
+                                    // large), the field keeps its earlier value.
+                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
                                     {
-                                        // If the text is not a valid uint (empty, negative, too
-                                        // large), the field keeps its earlier value.
-                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
-                                        {
-                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].LParam = RetUintValue;
-                                        }
+                                        ItemWerte.LParam = RetUintValue;
                                     }
                                 }
                                 else if (NodeName_WParam == XmlNode.Name)
                                 {
-                                    if (MainWordGefunden != false)
+                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
                                     {
-                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
-                                        {
-                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].WParam = RetUintValue;
-                                        }
+                                        ItemWerte.WParam = RetUintValue;
                                     }
                                 }
                                 else if (NodeName_Min == XmlNode.Name)
                                 {
-                                    if (MainWordGefunden != false)
+                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
                                     {
-                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
-                                        {
-                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].BereichMin = RetUintValue;
-                                        }
+                                        ItemWerte.BereichMin = RetUintValue;
                                     }
                                 }
                                 else if (NodeName_Max == XmlNode.Name)
                                 {                                    
-                                    if (MainWordGefunden != false)
+                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
                                     {
-                                        if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
-                                        {
-                                            SpeechMainWordList[SpeechMainWordList.Count() - 1].BereichMax = RetUintValue;
-                                        }
-                                    }                              
+                                        ItemWerte.BereichMax = RetUintValue;
+                                    }
                                 }
+                            }
+                            for (int Index = ErsterEintragIndex; Index < SpeechMainWordList.Count(); Index++)
+                            {
+                                SpeechMainWordList[Index].MessageWordStr = ItemWerte.MessageWordStr;
+                                SpeechMainWordList[Index].LParam = ItemWerte.LParam;
+                                SpeechMainWordList[Index].WParam = ItemWerte.WParam;
+                                SpeechMainWordList[Index].BereichMin = ItemWerte.BereichMin;
+                                SpeechMainWordList[Index].BereichMax = ItemWerte.BereichMax;
                             }
                         }
                     }

@@ -15,27 +15,26 @@ namespace WebServerWpf_1.Tests
         }
 
         [Fact]
-        public void GetKeyWordsFromXML_GivesOneEntryPerMainWord_AndValuesToTheNewest()
+        public void GetKeyWordsFromXML_GivesEachMainWordTheValuesOfItsItem()
         {
+            // The second item has the documented layout: values, then Message, then MainWords.
             string Datei = WriteXml(@"<MessageWords_WinPLC7V5>
   <Kategorie>
     <Item>
-      <WS7V5_MainWord>Alarm</WS7V5_MainWord>
-      <WS7V5_MainWord>Meldung</WS7V5_MainWord>
-      <WS7V5_Message>Alarm_Zeigen</WS7V5_Message>
+      <WS7V5_MainWord>Speichern</WS7V5_MainWord>
+      <WS7V5_Message>Projekt_Speichern</WS7V5_Message>
+      <WParam>3</WParam>
+    </Item>
+    <Item>
       <LParam>7</LParam>
       <WParam>100</WParam>
       <Min>500</Min>
       <Max>512</Max>
       <WParam>-1</WParam>
       <Max>nein</Max>
-    </Item>
-    <Item>
-      <LParam>9</LParam>
-      <WParam>9</WParam>
-      <Min>9</Min>
-      <Max>99</Max>
-      <WS7V5_MainWord>Baustein</WS7V5_MainWord>
+      <WS7V5_Message>Alarm_Zeigen</WS7V5_Message>
+      <WS7V5_MainWord>Alarm</WS7V5_MainWord>
+      <WS7V5_MainWord>Meldung</WS7V5_MainWord>
     </Item>
   </Kategorie>
 </MessageWords_WinPLC7V5>");
@@ -44,21 +43,21 @@ namespace WebServerWpf_1.Tests
             Assert.True(TwUtilClass.GetKeyWordsFromXML(Datei, Liste));
 
             Assert.Equal(3, Liste.Count);
-            Assert.Equal("Alarm", Liste[0].MainWordStr);
-            Assert.Equal(string.Empty, Liste[0].MessageWordStr);
+            Assert.Equal("Speichern", Liste[0].MainWordStr);
+            Assert.Equal("Projekt_Speichern", Liste[0].MessageWordStr);
+            Assert.Equal(3u, Liste[0].WParam);
             Assert.Equal(0u, Liste[0].LParam);
-            Assert.Equal("Meldung", Liste[1].MainWordStr);
-            Assert.Equal("Alarm_Zeigen", Liste[1].MessageWordStr);
-            Assert.Equal(7u, Liste[1].LParam);
-            Assert.Equal(100u, Liste[1].WParam);
-            Assert.Equal(500u, Liste[1].BereichMin);
-            Assert.Equal(512u, Liste[1].BereichMax);
-            // Values ahead of the item's first MainWord go nowhere.
-            Assert.Equal("Baustein", Liste[2].MainWordStr);
-            Assert.Equal(0u, Liste[2].LParam);
-            Assert.Equal(0u, Liste[2].WParam);
-            Assert.Equal(0u, Liste[2].BereichMin);
-            Assert.Equal(0u, Liste[2].BereichMax);
+            Assert.Equal(0u, Liste[0].BereichMax);
+            Assert.Equal("Alarm", Liste[1].MainWordStr);
+            Assert.Equal("Meldung", Liste[2].MainWordStr);
+            for (int Index = 1; Index < 3; Index++)
+            {
+                Assert.Equal("Alarm_Zeigen", Liste[Index].MessageWordStr);
+                Assert.Equal(7u, Liste[Index].LParam);
+                Assert.Equal(100u, Liste[Index].WParam);
+                Assert.Equal(500u, Liste[Index].BereichMin);
+                Assert.Equal(512u, Liste[Index].BereichMax);
+            }
         }
 
         [Fact]
@@ -73,10 +72,12 @@ namespace WebServerWpf_1.Tests
             Assert.False(TwUtilClass.GetKeyWordsFromXML(Fremd + ".fehlt", Liste));
             Assert.Single(Liste);
 
-            // A Message before any MainWord has no entry to go to.
-            string MessageZuerst = WriteXml("<MessageWords_WinPLC7V5><K><I><WS7V5_Message>M</WS7V5_Message></I></K></MessageWords_WinPLC7V5>");
-            var Exception = Assert.Throws<Exception>(() => TwUtilClass.GetKeyWordsFromXML(MessageZuerst, new List<SpeechMainWordClass>()));
-            Assert.StartsWith("Error - " + MessageZuerst + ": ", Exception.Message);
+            // A Message ahead of the item's MainWord, in an empty list.
+            string MessageZuerst = WriteXml("<MessageWords_WinPLC7V5><K><I><WS7V5_Message>M</WS7V5_Message><WS7V5_MainWord>W</WS7V5_MainWord></I></K></MessageWords_WinPLC7V5>");
+            var Neu = new List<SpeechMainWordClass>();
+            Assert.True(TwUtilClass.GetKeyWordsFromXML(MessageZuerst, Neu));
+            Assert.Equal("W", Assert.Single(Neu).MainWordStr);
+            Assert.Equal("M", Neu[0].MessageWordStr);
         }
 
         [Fact]
