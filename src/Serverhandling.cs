@@ -83,7 +83,7 @@ namespace WebServerWpf_1
                         if (toks[1] != "/" && toks[1].Length > pos)
                         {
                             //--- dann ist es eine Datei, html oder eine andere Datei.
-                            String file = toks[1].Substring(pos + 1);
+                            String file = Path.GetFileName(toks[1].Substring(pos + 1));
 
                             if (File.Exists(file))
                             {
@@ -174,7 +174,7 @@ namespace WebServerWpf_1
             FileStream fs = null;
             try
             {
-                fs = new FileStream(FileNameMitPfad, FileMode.Open);
+                fs = new FileStream(FileNameMitPfad, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch (Exception Ex)
             {
@@ -190,7 +190,7 @@ namespace WebServerWpf_1
                         fs = null;
                         try
                         {
-                            fs = new FileStream(FileNameMitPfad, FileMode.Open);
+                            fs = new FileStream(FileNameMitPfad, FileMode.Open, FileAccess.Read, FileShare.Read);
                         }
                         catch (Exception Ex2)
                         {
@@ -212,13 +212,14 @@ namespace WebServerWpf_1
 
             if (fs == null)
             {
+                sendResponse("500 INTERNAL SERVER ERROR", "File can not be opened");
                 return;
             }
 
             sendText("HTTP/1.1 200 OK");
             sendText("Server: WinPLC7-Webserver 1.00");
             sendText("Connection: close");
-            sendText("Content-Type: text/html");
+            sendText("Content-Type: " + System.Web.MimeMapping.GetMimeMapping(FileNameMitPfad));
             sendText("Content-Length: " + fs.Length);
             sendText("");
 
@@ -251,6 +252,7 @@ namespace WebServerWpf_1
                 {
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
                         this.MainWinListBoxTextAusgabeDelegate, new object[] { "Sock.send-Error: " + SockEx.SocketErrorCode.ToString(), 100 });
+                    break;
                 }
                 Thread.Sleep(1);
 
