@@ -19,6 +19,9 @@ namespace WebServerWpf_1
         private string _sendHtmFileMitPfad;
         public string SendHtmFileMitPfad { get { return this._sendHtmFileMitPfad; } set { this._sendHtmFileMitPfad = value; } }
 
+        private bool _istGestartet;
+        public bool IstGestartet { get { return this._istGestartet; } }
+
         public Server(WebServerMainWindow _Parent, int Port, int Backlog, string _SendHtmFileMitPfad, bool DebugMeldungenAnz)
         {
             this.DebugMeldungenAnzeigen = DebugMeldungenAnz;
@@ -61,6 +64,7 @@ namespace WebServerWpf_1
                     MyAccept.DebugMeldungenAnzeigen = this.DebugMeldungenAnzeigen;
                     Thread MyAcceptThread = new Thread(new ThreadStart(MyAccept.AcceptRun));
                     MyAcceptThread.Start();
+                    this._istGestartet = true;
 
                     String Str2 = this.Parent.MyApplication.SprachenDictionary["Str_Server_wurde_gestartet"] + " IP: " + IpV4AdresseStr;
                     {

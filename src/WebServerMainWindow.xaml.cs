@@ -444,7 +444,8 @@ namespace WebServerWpf_1
         /// <summary>
         /// Listens on port 80. If a server already exists, the call only logs a message, so
         /// repeated start requests from the host or the button are harmless. IsOn is posted only
-        /// when a host handle is known.
+        /// when the server is bound and listening and a host handle is known; a failed server is
+        /// dropped, so the next start tries again.
         /// </summary>
         private void WebServerStarten()
         {
@@ -458,7 +459,7 @@ namespace WebServerWpf_1
                     listBoxMeldungen.ScrollIntoView(listBoxMeldungen.Items[listBoxMeldungen.SelectedIndex]);
                 }
 
-                if (WebServer != null)
+                if (WebServer.IstGestartet)
                 {
                     WebServerGestartet = true;
                     if (WinspsHandle != IntPtr.Zero)
@@ -468,6 +469,8 @@ namespace WebServerWpf_1
                 }
                 else
                 {
+                    WebServer.ServerStoppen();
+                    WebServer = null;
                     WebServerGestartet = false;
                 }
             }
