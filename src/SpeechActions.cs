@@ -240,7 +240,17 @@ namespace WebServerWpf_1
             // Cleared first so that calling SprachInit again reloads the list instead of appending
             // duplicates.
             SpeechMainWordClassList.Clear();
-            if (!TwUtilClass.GetKeyWordsFromXML(BefehlsWoerterXmlFileMitPfad, SpeechMainWordClassList))
+            // A file that is not well-formed throws; it is reported like any other load failure.
+            bool Geladen;
+            try
+            {
+                Geladen = TwUtilClass.GetKeyWordsFromXML(BefehlsWoerterXmlFileMitPfad, SpeechMainWordClassList);
+            }
+            catch (Exception)
+            {
+                Geladen = false;
+            }
+            if (!Geladen)
             {
                 string StrTmp1 = string.Format(Parent.MyApplication.SprachenDictionary["Str_Fehler_Auswerten_Datei"], BefehlsWoerterXmlFileMitPfad);
                 Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp1, 101);
@@ -264,6 +274,7 @@ namespace WebServerWpf_1
                 if (IstZahlenClass)
                 {
                     Set_ZahlenWoerter();
+                    RetVal = true;
                 }
                 else
                 {
@@ -288,14 +299,15 @@ namespace WebServerWpf_1
         /// </summary>
         private bool Set_HauptWoerter()
         {
-            // The old engine's grammars are unloaded before the reference is dropped for a new
-            // engine.
+            // The old engine's grammars are unloaded and the engine is released, with its audio
+            // input and recognition, before a new engine replaces it.
             if (recognizer != null)
             {
                 if (recognizer.Grammars.Count() > 0)
                 {
                     recognizer.UnloadAllGrammars();
                 }
+                recognizer.Dispose();
             }
             recognizer = null;
 
@@ -409,9 +421,8 @@ namespace WebServerWpf_1
 
             for (i = 0; i < SpeechMainWordClassList.Count(); i++)
             {
-                // Case-insensitive comparison over the length of the spoken command only, so it
-                // succeeds when the command equals the start of MainWordStr.
-                res = String.Compare(TmpCommandStr, 0, SpeechMainWordClassList[i].MainWordStr, 0, TmpCommandStr.Length, true);
+                // Case-insensitive comparison of the spoken command with the whole MainWordStr.
+                res = String.Compare(TmpCommandStr, SpeechMainWordClassList[i].MainWordStr, true);
                 if (res == 0)
                 {
                     wparam = 0;
@@ -454,6 +465,10 @@ namespace WebServerWpf_1
         /// </summary>
         private void Set_ZahlenWoerter()
         {
+            if (recognizer != null)
+            {
+                recognizer.Dispose();
+            }
             recognizer = null;
 
             recognizer = new SpeechRecognitionEngine();
