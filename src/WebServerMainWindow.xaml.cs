@@ -118,6 +118,8 @@ namespace WebServerWpf_1
 
         private System.Threading.Timer Timer_SprachErkennungAktivieren;
         private System.Threading.Timer Timer_SprachErkennungDeaktivieren;
+        // Held by each activation and deactivation tick, so that they run one after the other.
+        private object SprachErkennungLock = new object();
 
         private delegate void MainWin_LabelSprachErkennungInit(object VisibilityObj);
         private MainWin_LabelSprachErkennungInit LabelSprachErkennungDelegate;
@@ -663,14 +665,15 @@ namespace WebServerWpf_1
 
 
         /// <summary>
-        /// A second activation while a recognizer exists only logs a note. The work runs on a
+        /// A second activation while a recognizer exists or is being set up only logs a note. The
+        /// timer field stays set until the tick has finished. The work runs on a
         /// one-shot timer (due 10 ms, period 0, so it fires once), which keeps the UI thread free
         /// to draw the init border. The label is passed as state so the tick can reach its
         /// Dispatcher.
         /// </summary>
         public void SpracherkennungAktivieren()
         {
-            if (Speech_HauptWoerter != null)
+            if (Speech_HauptWoerter != null || Timer_SprachErkennungAktivieren != null)
             {
                 SpeechListBoxAktion(MyApplication.SprachenDictionary["Str_Spracherkennung_schon_aktiviert"], SPEECH_LISTBOX_AKTION.Add);
                 return;
@@ -680,16 +683,18 @@ namespace WebServerWpf_1
         }
 
         /// <summary>
-        /// Word lists are cleared here on the UI thread, and the flag drops at once. Unloading the
+        /// Word lists are cleared here on the UI thread, and the flag drops at once; while an
+        /// activation tick still fills the list, it is left to that tick. Unloading the
         /// grammars happens on the timer thread, and clearing the field there also lets a later
         /// activation start fresh.
         /// </summary>
         public void SpracherkennungDeaktivieren()
         {
             SpracherkennungAktiv = false;
-            if (Speech_HauptWoerter != null)
+            SprachErkennung SpeechHauptWoerterTmp = Speech_HauptWoerter;
+            if (SpeechHauptWoerterTmp != null && Timer_SprachErkennungAktivieren == null)
             {
-                Speech_HauptWoerter.SpeechMainWordClassList.Clear();
+                SpeechHauptWoerterTmp.SpeechMainWordClassList.Clear();
             }
             if (SpeechMainWordClassObCollection != null && SpeechMainWordClassObCollection.Count > 0)
             {
@@ -701,16 +706,20 @@ namespace WebServerWpf_1
 
         /// <summary>
         /// Runs on a thread-pool thread. It touches only the recognizer and the field, no UI
-        /// elements.
+        /// elements. It waits for a running activation tick, so it also unloads the recognizer
+        /// that this tick sets up.
         /// </summary>
         private void Timer_SprachErkennungDeaktivieren_Tick(object state)
         {
-            if (Speech_HauptWoerter != null && Speech_HauptWoerter.recognizer != null && Speech_HauptWoerter.recognizer.Grammars.Count() > 0)
+            lock (SprachErkennungLock)
             {
-                Speech_HauptWoerter.recognizer.UnloadAllGrammars();
-            }
+                if (Speech_HauptWoerter != null && Speech_HauptWoerter.recognizer != null && Speech_HauptWoerter.recognizer.Grammars.Count() > 0)
+                {
+                    Speech_HauptWoerter.recognizer.UnloadAllGrammars();
+                }
 
-            Speech_HauptWoerter = null;
+                Speech_HauptWoerter = null;
+            }
         }
 
 
@@ -721,25 +730,29 @@ namespace WebServerWpf_1
         /// Runs on a thread-pool thread, so all UI work goes through the label's Dispatcher. Invoke
         /// blocks until the init border is shown. The final BeginInvoke with Collapsed hides it
         /// again and, if init succeeded, fills the keyword tooltip. The host gets Begin before and
-        /// End after the initialisation, and End is posted whether or not init succeeded.
+        /// End after the initialisation, and End is posted whether or not init succeeded. The UI
+        /// thread never takes the lock, so the Invoke inside it cannot block.
         /// </summary>
         private void Timer_SprachErkennungAktivieren_Tick(object state)
         {
-            if (WinSPS_S7_Intern_Message_Send_Begin_SprachInit != 0 && WinspsHandle != IntPtr.Zero)
+            lock (SprachErkennungLock)
             {
-                PostMessage(WinspsHandle, WinSPS_S7_Intern_Message_Send_Begin_SprachInit, UIntPtr.Zero, IntPtr.Zero);
-            }
+                if (WinSPS_S7_Intern_Message_Send_Begin_SprachInit != 0 && WinspsHandle != IntPtr.Zero)
+                {
+                    PostMessage(WinspsHandle, WinSPS_S7_Intern_Message_Send_Begin_SprachInit, UIntPtr.Zero, IntPtr.Zero);
+                }
 
-            Label WinLabel = (Label)state;
-            WinLabel.Dispatcher.Invoke(LabelSprachErkennungDelegate, new object[] { Visibility.Visible });
-            // damit Die Sprachymeldung erscheint; dann die Aktion starten
-            Thread.Sleep(200);
-            SprachErkennungInitialisieren();
-            WinLabel.Dispatcher.BeginInvoke(LabelSprachErkennungDelegate, new object[] { Visibility.Collapsed });
-            Timer_SprachErkennungAktivieren = null;
-            if (WinSPS_S7_Intern_Message_Send_End_SprachInit != 0 && WinspsHandle != IntPtr.Zero)
-            {
-                PostMessage(WinspsHandle, WinSPS_S7_Intern_Message_Send_End_SprachInit, UIntPtr.Zero, IntPtr.Zero);
+                Label WinLabel = (Label)state;
+                WinLabel.Dispatcher.Invoke(LabelSprachErkennungDelegate, new object[] { Visibility.Visible });
+                // damit Die Sprachymeldung erscheint; dann die Aktion starten
+                Thread.Sleep(200);
+                SprachErkennungInitialisieren();
+                WinLabel.Dispatcher.BeginInvoke(LabelSprachErkennungDelegate, new object[] { Visibility.Collapsed });
+                Timer_SprachErkennungAktivieren = null;
+                if (WinSPS_S7_Intern_Message_Send_End_SprachInit != 0 && WinspsHandle != IntPtr.Zero)
+                {
+                    PostMessage(WinspsHandle, WinSPS_S7_Intern_Message_Send_End_SprachInit, UIntPtr.Zero, IntPtr.Zero);
+                }
             }
         }
 
@@ -754,11 +767,12 @@ namespace WebServerWpf_1
             SprachErkennungInitBorder.Width = this.ActualWidth - SystemParameters.ResizeFrameVerticalBorderWidth;
             SprachErkennungInitBorder.Visibility = (Visibility)VisibilityObj;
 
-            if (Speech_HauptWoerter != null && Speech_HauptWoerter.SpeechMainWordClassList.Count > 0 &&
+            SprachErkennung SpeechHauptWoerterTmp = Speech_HauptWoerter;
+            if (SpeechHauptWoerterTmp != null && SpeechHauptWoerterTmp.SpeechMainWordClassList.Count > 0 &&
                 (Visibility)VisibilityObj == Visibility.Collapsed)
             {
                 SpeechMainWordClassObCollection.Clear();
-                Speech_HauptWoerter.SpeechMainWordClassList.ForEach(x => SpeechMainWordClassObCollection.Add(x));
+                SpeechHauptWoerterTmp.SpeechMainWordClassList.ForEach(x => SpeechMainWordClassObCollection.Add(x));
                 ToolTipListBox.ItemsSource = SpeechMainWordClassObCollection;
                 ToolTipTextBlock.Text = MyApplication.SprachenDictionary["Str_Schluesselwoerter_Spracherkennung"];
                 SpracherkennungAktiv = true;
