@@ -706,13 +706,18 @@ namespace WebServerWpf_1
 
         /// <summary>
         /// Runs on a thread-pool thread. It touches only the recognizer and the field, no UI
-        /// elements. It waits for a running activation tick, so it also unloads the recognizer
-        /// that this tick sets up.
+        /// elements. It waits for a pending or running activation tick, so it also unloads the
+        /// recognizer that this tick sets up.
         /// </summary>
         private void Timer_SprachErkennungDeaktivieren_Tick(object state)
         {
             lock (SprachErkennungLock)
             {
+                while (Timer_SprachErkennungAktivieren != null)
+                {
+                    Monitor.Wait(SprachErkennungLock);
+                }
+
                 if (Speech_HauptWoerter != null && Speech_HauptWoerter.recognizer != null && Speech_HauptWoerter.recognizer.Grammars.Count() > 0)
                 {
                     Speech_HauptWoerter.recognizer.UnloadAllGrammars();
@@ -749,6 +754,7 @@ namespace WebServerWpf_1
                 SprachErkennungInitialisieren();
                 WinLabel.Dispatcher.BeginInvoke(LabelSprachErkennungDelegate, new object[] { Visibility.Collapsed });
                 Timer_SprachErkennungAktivieren = null;
+                Monitor.PulseAll(SprachErkennungLock);
                 if (WinSPS_S7_Intern_Message_Send_End_SprachInit != 0 && WinspsHandle != IntPtr.Zero)
                 {
                     PostMessage(WinspsHandle, WinSPS_S7_Intern_Message_Send_End_SprachInit, UIntPtr.Zero, IntPtr.Zero);
