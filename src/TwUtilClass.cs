@@ -138,12 +138,12 @@ namespace WebServerWpf_1
         public static void GetApplicationHandle(string ApplicationSubStr, out System.IntPtr Handle) 
         {
             // If nothing matches, the handle stays Zero.
-            Handle = (System.IntPtr)System.IntPtr.Zero;            
+            Handle = System.IntPtr.Zero;            
             var Processes = System.Diagnostics.Process.GetProcesses();            
             for (int Index = 0; Index < Processes.Length; Index++)
             {
                 // Processes without a main window are skipped before the title is checked.
-                if ((System.IntPtr)Processes[Index].MainWindowHandle != (System.IntPtr)0)
+                if (Processes[Index].MainWindowHandle != System.IntPtr.Zero)
                 {
                     // The match is a case-sensitive substring. The first matching process in
                     // enumeration order wins.
@@ -162,7 +162,7 @@ namespace WebServerWpf_1
             // "WinSPS-S7" is tried first. "WinPLC7" is checked only when no window title contains
             // the first string.
             GetApplicationHandle("WinSPS-S7", out Handle);
-            if (Handle == (System.IntPtr)System.IntPtr.Zero)
+            if (Handle == System.IntPtr.Zero)
             {
                 GetApplicationHandle("WinPLC7", out Handle);
             }

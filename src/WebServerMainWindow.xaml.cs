@@ -98,7 +98,7 @@ namespace WebServerWpf_1
 
         public bool DebugMeldungenAnzeigen = false;
 
-        public int InvokePrior = (int)2;
+        public int InvokePrior = 2;
 
         public IntPtr WinspsHandle = IntPtr.Zero;
 
@@ -357,7 +357,7 @@ namespace WebServerWpf_1
         {
             if (msg == WinSPS_S7_Intern_Message_Receive_UI_Sprache_Switched)
             {
-                if (((IntPtr)wParam).ToInt32() == 0)
+                if (wParam.ToInt32() == 0)
                 {
                     UISpracheEinstellen("de-DE");
                 }
@@ -414,8 +414,8 @@ namespace WebServerWpf_1
                     {
                         this.Left = 0;
                         this.Top = 0;
-                        this.Width = (Int64)(System.IntPtr)wParam;
-                        this.Height = (Int64)(System.IntPtr)lParam;
+                        this.Width = (Int64)wParam;
+                        this.Height = (Int64)lParam;
                         expander1.Width = this.ActualWidth - SystemParameters.ResizeFrameVerticalBorderWidth;
                         expander2.Width = this.ActualWidth - SystemParameters.ResizeFrameVerticalBorderWidth;
                         SprachErkennungInitBorder.Width = this.ActualWidth - SystemParameters.ResizeFrameVerticalBorderWidth;
@@ -424,16 +424,16 @@ namespace WebServerWpf_1
                     {
                         this.Left = 0;
                         this.Top = 0;
-                        this.Width = (Int64)(System.IntPtr)wParam;
-                        this.Height = (Int64)(System.IntPtr)lParam;
+                        this.Width = (Int64)wParam;
+                        this.Height = (Int64)lParam;
                         expander1.Width = this.Width - SystemParameters.ResizeFrameVerticalBorderWidth;
                         expander2.Width = this.Width - SystemParameters.ResizeFrameVerticalBorderWidth;
                         SprachErkennungInitBorder.Width = this.ActualWidth - SystemParameters.ResizeFrameVerticalBorderWidth;
                     }
                     this.UpdateLayout();
                     String MeldungStr = String.Format("WinSPS_S7_Intern_Message_Width_Height wParam: {0} lParam: {1}",
-                        (Int32)(System.IntPtr)wParam,
-                        (Int32)(System.IntPtr)lParam); ;
+                        (Int32)wParam,
+                        (Int32)lParam);
                     SpeechListBoxAktion(MeldungStr, SPEECH_LISTBOX_AKTION.Add);
                 }
                 handled = true;
