@@ -6,7 +6,7 @@ namespace WebServerWpf_1
 {
     class Accept
     {
-        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, int Type);
+        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, TEXTAUSGABE_TYPE Type);
 
         private MainWin_ListBoxTextAusgabeDelegate MainWinListBoxTextAusgabeDelegate;
         private Socket Server;
@@ -54,15 +54,15 @@ namespace WebServerWpf_1
                 {
 
                         this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Accept-Error: " + SockErr.ErrorCode.ToString(), 100 });
+                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Accept-Error: " + SockErr.ErrorCode.ToString(), TEXTAUSGABE_TYPE.Debug });
                     
                 }
             }
         }
 
-        private void ListBoxTextAusgabe(string MeldeStr, int Type)
+        private void ListBoxTextAusgabe(string MeldeStr, TEXTAUSGABE_TYPE Type)
         {
-            if (Type == 101)
+            if (Type == TEXTAUSGABE_TYPE.UserMessageBoxMeldung)
             {
                 // Info Meldung darstellen...
                 System.Windows.MessageBox.Show(
@@ -72,7 +72,7 @@ namespace WebServerWpf_1
                     System.Windows.MessageBoxImage.Asterisk);
             }
 
-            if (Type == 102)
+            if (Type == TEXTAUSGABE_TYPE.UserListBoxMeldung)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen
@@ -84,7 +84,7 @@ namespace WebServerWpf_1
                         this.Parent.listBoxMeldungen.SelectedIndex]);
                 }
             }
-            if (DebugMeldungenAnzeigen == true && Type == 100)
+            if (DebugMeldungenAnzeigen == true && Type == TEXTAUSGABE_TYPE.Debug)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen

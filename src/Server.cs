@@ -7,7 +7,7 @@ namespace WebServerWpf_1
 {
     public class Server
     {
-        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, int Type);
+        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, TEXTAUSGABE_TYPE Type);
 
         private MainWin_ListBoxTextAusgabeDelegate MainWinListBoxTextAusgabeDelegate;
         private Socket MyServer;
@@ -44,7 +44,7 @@ namespace WebServerWpf_1
                 String Str1 = this.Parent.MyApplication.SprachenDictionary["Str_Bind-Error_IP_Adresse_ungueltig"];
 
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Str1, 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Str1, TEXTAUSGABE_TYPE.Debug });
             }
 
             IPAddress IpAddress;
@@ -79,12 +79,12 @@ namespace WebServerWpf_1
                         String Err1 = this.Parent.MyApplication.SprachenDictionary["Str_Portadresse_bereits_belegt"];
 
                             this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                                this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, 101 });
+                                this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, TEXTAUSGABE_TYPE.UserMessageBoxMeldung });
                         
                     }
 
                         this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Bind-Error: " + SockErr.ErrorCode.ToString(), 100 });
+                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Bind-Error: " + SockErr.ErrorCode.ToString(), TEXTAUSGABE_TYPE.Debug });
                     
                 }
             }
@@ -93,7 +93,7 @@ namespace WebServerWpf_1
                 String Str3 = this.Parent.MyApplication.SprachenDictionary["Str_Bind-Error_IP_Adresse_ungueltig"];
 
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Str3, 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Str3, TEXTAUSGABE_TYPE.Debug });
             }
         }
 
@@ -115,7 +115,7 @@ namespace WebServerWpf_1
                 {
 
                         this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Server-Shot-Down-Error: " + err.ErrorCode.ToString(), 100 });
+                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "Server-Shot-Down-Error: " + err.ErrorCode.ToString(), TEXTAUSGABE_TYPE.Debug });
                     
                 }
             }
@@ -136,9 +136,9 @@ namespace WebServerWpf_1
         }
 
 
-        private void ListBoxTextAusgabe(string MeldeStr, int Type)
+        private void ListBoxTextAusgabe(string MeldeStr, TEXTAUSGABE_TYPE Type)
         {
-            if (Type == 101)
+            if (Type == TEXTAUSGABE_TYPE.UserMessageBoxMeldung)
             {
                 // Info Meldung darstellen...
                 System.Windows.MessageBox.Show(
@@ -148,7 +148,7 @@ namespace WebServerWpf_1
                     System.Windows.MessageBoxImage.Asterisk);
             }
 
-            if (Type == 102)
+            if (Type == TEXTAUSGABE_TYPE.UserListBoxMeldung)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen
@@ -159,7 +159,7 @@ namespace WebServerWpf_1
                         this.Parent.listBoxMeldungen.Items[this.Parent.listBoxMeldungen.SelectedIndex]);
                 }
             }
-            if (DebugMeldungenAnzeigen == true && Type == 100)
+            if (DebugMeldungenAnzeigen == true && Type == TEXTAUSGABE_TYPE.Debug)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen

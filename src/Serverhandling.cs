@@ -9,7 +9,7 @@ namespace WebServerWpf_1
 {
     class Serverhandling
     {
-        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, int Type);
+        private delegate void MainWin_ListBoxTextAusgabeDelegate(string MeldeStr, TEXTAUSGABE_TYPE Type);
 
         private MainWin_ListBoxTextAusgabeDelegate MainWinListBoxTextAusgabeDelegate;
         private Socket sock;
@@ -49,7 +49,7 @@ namespace WebServerWpf_1
             if (req.Length == 0)
             {
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "Empty string from Browser", 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "Empty string from Browser", TEXTAUSGABE_TYPE.Debug });
 
                 // ---- Wenn die indexSeite im Programm übergeben wurde
                 if (File.Exists(this.SendHtmFileMitPfad))
@@ -60,7 +60,7 @@ namespace WebServerWpf_1
                 {
                     String Err1 = String.Format(this.Parent.MyApplication.SprachenDictionary["Str_WebServer_Htm_Datei_Nicht_vorhanden"], this.SendHtmFileMitPfad);
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                        this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, 102 });
+                        this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, TEXTAUSGABE_TYPE.UserListBoxMeldung });
 
                     this.sendResponse("200 OK", "Index");
                 }
@@ -94,7 +94,7 @@ namespace WebServerWpf_1
                                 sendResponse("404 NOT FOUND", "File not found");
 
                                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "404 NOT FOUND: File not found", 100 });
+                                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "404 NOT FOUND: File not found", TEXTAUSGABE_TYPE.Debug });
                             }
                         }
                         else
@@ -108,7 +108,7 @@ namespace WebServerWpf_1
                             {
                                 String Err1 = String.Format(this.Parent.MyApplication.SprachenDictionary["Str_WebServer_Htm_Datei_Nicht_vorhanden"], this.SendHtmFileMitPfad);
                                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, 102 });
+                                    this.MainWinListBoxTextAusgabeDelegate, new object[] { Err1, TEXTAUSGABE_TYPE.UserListBoxMeldung });
 
                                 this.sendResponse("200 OK", "Index");
                             }
@@ -118,27 +118,27 @@ namespace WebServerWpf_1
                     {
                         sendResponse("400 BAD REQUEST", "Protocol error");
                         this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Protocol error", 100 });
+                            this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Protocol error", TEXTAUSGABE_TYPE.Debug });
                     }
                 }
                 else
                 {
                     sendResponse("400 BAD REQUEST", "Not supported");
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Not supported", 100 });
+                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Not supported", TEXTAUSGABE_TYPE.Debug });
 
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                        this.MainWinListBoxTextAusgabeDelegate, new object[] { req, 100 });
+                        this.MainWinListBoxTextAusgabeDelegate, new object[] { req, TEXTAUSGABE_TYPE.Debug });
                 }
             }
             catch
             {
                 sendResponse("400 BAD REQUEST", "Protocol error");
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Protocol error", 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "400 BAD REQUEST: Protocol error", TEXTAUSGABE_TYPE.Debug });
 
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { req, 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { req, TEXTAUSGABE_TYPE.Debug });
             }
             sock.Close();
         }//public void Run()
@@ -165,7 +165,7 @@ namespace WebServerWpf_1
             catch (SocketException SockEx)
             {
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "Sock.send-Error: " + SockEx.SocketErrorCode.ToString(), 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "Sock.send-Error: " + SockEx.SocketErrorCode.ToString(), TEXTAUSGABE_TYPE.Debug });
             }
         }//private void sendText(string data)
 
@@ -183,7 +183,7 @@ namespace WebServerWpf_1
                 {
                     Thread.Sleep(10);
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "FileStream IO-Error: " + Ex.Message, 100 });
+                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "FileStream IO-Error: " + Ex.Message, TEXTAUSGABE_TYPE.Debug });
 
                     for (int Count1 = 0; Count1 < this._AnzFileStreamZuggriffsVersuche; Count1++)
                     {
@@ -251,7 +251,7 @@ namespace WebServerWpf_1
                 catch (SocketException SockEx)
                 {
                     this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "Sock.send-Error: " + SockEx.SocketErrorCode.ToString(), 100 });
+                        this.MainWinListBoxTextAusgabeDelegate, new object[] { "Sock.send-Error: " + SockEx.SocketErrorCode.ToString(), TEXTAUSGABE_TYPE.Debug });
                     break;
                 }
                 Thread.Sleep(1);
@@ -272,7 +272,7 @@ namespace WebServerWpf_1
             {
                 if (sock.Available > 0) break;
                 this.Parent.listBoxMeldungen.Dispatcher.BeginInvoke(
-                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "getContent Wait:" + TimeOut.ToString(), 100 });
+                    this.MainWinListBoxTextAusgabeDelegate, new object[] { "getContent Wait:" + TimeOut.ToString(), TEXTAUSGABE_TYPE.Debug });
                 Thread.Sleep(1);
             }
             while (sock.Available > 0)
@@ -292,9 +292,9 @@ namespace WebServerWpf_1
             return Result;
         }
 
-        private void ListBoxTextAusgabe(string MeldeStr, int Type)
+        private void ListBoxTextAusgabe(string MeldeStr, TEXTAUSGABE_TYPE Type)
         {
-            if (Type == 101)
+            if (Type == TEXTAUSGABE_TYPE.UserMessageBoxMeldung)
             {
                 // Info Meldung darstellen...
                 System.Windows.MessageBox.Show(
@@ -304,7 +304,7 @@ namespace WebServerWpf_1
                     System.Windows.MessageBoxImage.Asterisk);
             }
 
-            if (Type == 102)
+            if (Type == TEXTAUSGABE_TYPE.UserListBoxMeldung)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen
@@ -315,7 +315,7 @@ namespace WebServerWpf_1
                         this.Parent.listBoxMeldungen.Items[this.Parent.listBoxMeldungen.SelectedIndex]);
                 }
             }
-            if (DebugMeldungenAnzeigen == true && Type == 100)
+            if (DebugMeldungenAnzeigen == true && Type == TEXTAUSGABE_TYPE.Debug)
             {
                 this.Parent.listBoxMeldungen.Items.Add((this.Parent.LineCounter++).ToString() + " " + MeldeStr);
                 // --- Liste auf das Letzte-Element setzten und die ausgewählte Zeile ins sichtbare Ausgabefeld Scrollen

@@ -195,7 +195,7 @@ namespace WebServerWpf_1
         bool IstZahlenClass;
         
         #region MainWin_ListBoxAktion-Delegate
-        delegate void MainWin_ListBoxAktionDelegate(string MeldeStr, int AktionType);
+        delegate void MainWin_ListBoxAktionDelegate(string MeldeStr, SPEECH_LISTBOX_AKTION AktionType);
 
         /// <summary>
         /// Queued with BeginInvoke so the list box is updated on its own UI thread, whatever thread
@@ -233,7 +233,7 @@ namespace WebServerWpf_1
             if (!System.IO.File.Exists(BefehlsWoerterXmlFileMitPfad))
             {
                 string StrTmp1 = string.Format(Parent.MyApplication.SprachenDictionary["Str_Fehler_Datei_Nicht_vorhanden"], BefehlsWoerterXmlFileMitPfad);
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp1, 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp1, SPEECH_LISTBOX_AKTION.Add);
                 return (false);
             }
 
@@ -253,7 +253,7 @@ namespace WebServerWpf_1
             if (!Geladen)
             {
                 string StrTmp1 = string.Format(Parent.MyApplication.SprachenDictionary["Str_Fehler_Auswerten_Datei"], BefehlsWoerterXmlFileMitPfad);
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp1, 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp1, SPEECH_LISTBOX_AKTION.Add);
                 return (false);
             }
 
@@ -284,7 +284,7 @@ namespace WebServerWpf_1
             catch (Exception)
             {
                 string StrTmp2 = Parent.MyApplication.SprachenDictionary["Str_Exception_occured"];
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, SPEECH_LISTBOX_AKTION.Add);
                 return (false);
             }
 
@@ -318,7 +318,7 @@ namespace WebServerWpf_1
             catch (Exception e)
             {
                 string StrTmp2 = string.Format(Parent.MyApplication.SprachenDictionary["Str_Exception_occured_SpeechRecognitionEngine"], e.Message);
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, SPEECH_LISTBOX_AKTION.Add);
                 return (false);
             }
 
@@ -329,7 +329,7 @@ namespace WebServerWpf_1
             catch (Exception e)
             {
                 string StrTmp2 = string.Format(Parent.MyApplication.SprachenDictionary["Str_Exception_occured_SetInputToDefaultAudioDevice"], e.Message);
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, StrTmp2, SPEECH_LISTBOX_AKTION.Add);
                 return (false);
             }
 
@@ -383,14 +383,14 @@ namespace WebServerWpf_1
         private void recognizer_SpeechRecognizedHauptwoerter(object sender, SpeechRecognizedEventArgs e)
         {
             string TmpStr = e.Result.Text + " (" + e.Result.Confidence + ")";
-            Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, TmpStr, 101);
+            Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, TmpStr, SPEECH_LISTBOX_AKTION.Add);
 
-            // These words are handled locally with action code 100 and an empty text, and no
+            // These words are handled locally with the Clear action and an empty text, and no
             // message is posted; like all words, they are only heard if the XML list contains
             // them.
             if (e.Result.Text == "Loeschen" || e.Result.Text == "Delete")
             {
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, "", 100);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, "", SPEECH_LISTBOX_AKTION.Clear);
                 return;
             }
 
@@ -403,7 +403,7 @@ namespace WebServerWpf_1
             // Without a handle to the tool nothing can be posted, so only an error line is logged.
             if (Parent.WinspsHandle == IntPtr.Zero)
             {
-                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, Parent.MyApplication.SprachenDictionary["Str_Fehler_kann_WinSPSS7_nicht_finden"], 101);
+                Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, Parent.MyApplication.SprachenDictionary["Str_Fehler_kann_WinSPSS7_nicht_finden"], SPEECH_LISTBOX_AKTION.Add);
                 return;
             }
             string TmpCommandStr = e.Result.Text;
@@ -443,7 +443,7 @@ namespace WebServerWpf_1
                     // PostMessage queues the message and returns at once; its result is not
                     // checked, and the log line is written either way.
                     PostMessage(Parent.WinspsHandle, SpeechMainWordClassList[i].RegisterMessageUint, new UIntPtr(wparam), new IntPtr(lparam));
-                    Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, MESSAGE_STR_PRAEFIX + SpeechMainWordClassList[i].MainWordStr + " " + wparam.ToString() + " " + lparam.ToString() + " ID: " + SpeechMainWordClassList[i].RegisterMessageUint.ToString() + " HandleID: " + Parent.WinspsHandle.ToString(), 101);
+                    Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, MESSAGE_STR_PRAEFIX + SpeechMainWordClassList[i].MainWordStr + " " + wparam.ToString() + " " + lparam.ToString() + " ID: " + SpeechMainWordClassList[i].RegisterMessageUint.ToString() + " HandleID: " + Parent.WinspsHandle.ToString(), SPEECH_LISTBOX_AKTION.Add);
 
                     return;
                 }
@@ -456,7 +456,7 @@ namespace WebServerWpf_1
         private void recognizer_SpeechRecognizedZahlen(object sender, SpeechRecognizedEventArgs e)
         {
             string TmpStr = e.Result.Text + " (" + e.Result.Confidence + ")";
-            Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, TmpStr, 101);
+            Parent.listBoxSpeech.Dispatcher.BeginInvoke(MainWinListBoxAktionDelegate, TmpStr, SPEECH_LISTBOX_AKTION.Add);
         }
 
         /// <summary>
@@ -504,12 +504,11 @@ namespace WebServerWpf_1
 
 
         /// <summary>
-        /// Runs on the UI thread via the dispatcher and converts the integer action code to the
-        /// main window's SPEECH_LISTBOX_AKTION enum.
+        /// Runs on the UI thread via the dispatcher and hands the action on to the main window.
         /// </summary>
-        private void ListBoxAktion(string MeldeStr, int AktionType)
+        private void ListBoxAktion(string MeldeStr, SPEECH_LISTBOX_AKTION AktionType)
         {
-            Parent.SpeechListBoxAktion(MeldeStr, (WebServerWpf_1.SPEECH_LISTBOX_AKTION)AktionType);
+            Parent.SpeechListBoxAktion(MeldeStr, AktionType);
         }
     }
 }
