@@ -42,7 +42,7 @@ namespace WebServerWpf_1
             }
             catch (SocketException SockErr)
             {
-                if (SockErr.ErrorCode == 10004)
+                if (SockErr.SocketErrorCode == SocketError.Interrupted)
                 {
                     // Diese Fehler werden durch..
                     // Code	Wert	        Beschreibung

@@ -74,7 +74,7 @@ namespace WebServerWpf_1
                 }
                 catch (SocketException SockErr)
                 {
-                    if (SockErr.ErrorCode == 10048)
+                    if (SockErr.SocketErrorCode == SocketError.AddressAlreadyInUse)
                     {
                         String Err1 = this.Parent.MyApplication.SprachenDictionary["Str_Portadresse_bereits_belegt"];
 
