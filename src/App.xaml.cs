@@ -102,7 +102,6 @@ public partial class WPFWebServerToolApp : Application {
 		Dictionary<string, string> resultDictionary = new Dictionary<string, string>();
 		string value = null;
 		string key = null;
-		string valueString_A = string.Empty;
 		try {
 			// Layout: GesamtTexte, then groups, then key elements, then one child per language tag
 			// such as en-US.
@@ -113,9 +112,7 @@ public partial class WPFWebServerToolApp : Application {
 						foreach (XmlNode UINodesEmpfaenger in childrenNode2.ChildNodes) {
 							if (language == UINodesEmpfaenger.Name) {
 
-								valueString_A = UINodesEmpfaenger.InnerText;
-
-								value = valueString_A.Replace("~n~", "\n");
+								value = UINodesEmpfaenger.InnerText.Replace("~n~", "\n");
 							}
 
 						}

@@ -124,11 +124,9 @@ namespace WebServerWpf_1
 
         public byte[] IpToByteArray(String Value)
         {
-            String intStr = Value;
-            string[] parts = intStr.Split('.');
-            int FourValues = parts.Length;
-            byte[] bytearray = new byte[FourValues];
-            for (int i = 0; i < FourValues; i++)
+            string[] parts = Value.Split('.');
+            byte[] bytearray = new byte[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
             {
                 bytearray[i] = Convert.ToByte(Convert.ToInt32(parts[i]));
             }

@@ -40,9 +40,6 @@ namespace WebServerWpf_1
 
         public void Run()
         {
-            // App-Default-Directory holen
-            String Dir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-
             // get request
             string req = this.getContent();
 
@@ -194,10 +191,8 @@ namespace WebServerWpf_1
                         }
                         catch (Exception Ex2)
                         {
-                            fs = null;
                             if (Ex2.GetType().Equals(IoException) == false)
                             {
-                                fs = null;
                                 break;
                             }
                         }

@@ -27,7 +27,6 @@ namespace WebServerWpf_1
                 </WS7V5_Message_Category>
             </MessageWords_WinPLC7V5>
             */
-            var AppPath = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             // If the file is missing, the list is not touched.
             if (System.IO.File.Exists(XmlFileMitPfad) == false)
             {                

@@ -269,10 +269,7 @@ namespace WebServerWpf_1
                                 {
                                     if (IPparsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                                     {
-                                        if (ok)
-                                        {
-                                            IPv4NetzwerkAdapterList.Add(new MyIPv4NetworkAdapterClass(Adapter.Name, Adapter.Description, ipAddress.Address.ToString(), Adapter.OperationalStatus.ToString()));
-                                        }
+                                        IPv4NetzwerkAdapterList.Add(new MyIPv4NetworkAdapterClass(Adapter.Name, Adapter.Description, ipAddress.Address.ToString(), Adapter.OperationalStatus.ToString()));
                                     }
                                 }
                             }
@@ -399,8 +396,7 @@ namespace WebServerWpf_1
 
                 handled = true;
 
-                String MeldungStr = "WinSPS_S7_Intern_Message_Repaint";
-                SpeechListBoxAktion(MeldungStr, SPEECH_LISTBOX_AKTION.Add);
+                SpeechListBoxAktion(WinSPS_S7_Intern_Message_Repaint_Str, SPEECH_LISTBOX_AKTION.Add);
             }
 
             // wParam carries the new width and lParam the height. If either is zero the message is
