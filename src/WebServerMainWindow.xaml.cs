@@ -20,7 +20,7 @@ namespace WebServerWpf_1
 {
     public partial class WebServerMainWindow : Window, System.ComponentModel.INotifyPropertyChanged
     {
-        public string AppName = "WS7V5 Webserver and Speech Tool";
+        public string AppName = WPFWebServerToolApp.AppName;
 
         private WPFWebServerToolApp _myApplication = null;
         public WPFWebServerToolApp MyApplication
