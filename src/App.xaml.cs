@@ -106,18 +106,18 @@ public partial class WPFWebServerToolApp : Application {
 			// Layout: GesamtTexte, then groups, then key elements, then one child per language tag
 			// such as en-US.
 			foreach (XmlNode FoundNode in doc.SelectNodes("GesamtTexte")) {
-				foreach (XmlNode childrenNode in FoundNode.ChildNodes) {
-					foreach (XmlNode childrenNode2 in childrenNode.ChildNodes) {
+				foreach (XmlNode GruppenNode in FoundNode.ChildNodes) {
+					foreach (XmlNode KeyNode in GruppenNode.ChildNodes) {
 
-						foreach (XmlNode UINodesEmpfaenger in childrenNode2.ChildNodes) {
-							if (language == UINodesEmpfaenger.Name) {
+						foreach (XmlNode SprachNode in KeyNode.ChildNodes) {
+							if (language == SprachNode.Name) {
 
-								value = UINodesEmpfaenger.InnerText.Replace("~n~", "\n");
+								value = SprachNode.InnerText.Replace("~n~", "\n");
 							}
 
 						}
 
-						key = childrenNode2.Name;
+						key = KeyNode.Name;
 						if (key != null && value != null) {
 							// A key name repeated anywhere in the file makes Add throw.
 							resultDictionary.Add(key, value);

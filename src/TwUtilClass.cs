@@ -39,7 +39,7 @@ namespace WebServerWpf_1
             XmlDoc.Load(XmlFileMitPfad);
 
             #region StringdefeintionHP1SpeechMessageWords.xml
-            string XmlNodeItemAsNameStr = "MessageWords_WinPLC7V5";
+            string NodeName_Root = "MessageWords_WinPLC7V5";
             string NodeName_WS7V5_Message = "WS7V5_Message";
             string NodeName_WS7V5_MainWord = "WS7V5_MainWord";
             string NodeName_WParam = "WParam";
@@ -54,55 +54,55 @@ namespace WebServerWpf_1
             {
                 // This selects only a document root with this exact name. Any other root adds no
                 // entries, yet the method still returns true.
-                foreach (XmlNode XmlNodeItem in XmlDoc.SelectNodes(XmlNodeItemAsNameStr))  //MessageWords_WinPLC7V5
+                foreach (XmlNode XmlNodeRoot in XmlDoc.SelectNodes(NodeName_Root))  //MessageWords_WinPLC7V5
                 {
-                    foreach (XmlNode XmlNodeIn in XmlNodeItem.ChildNodes)
+                    foreach (XmlNode XmlNodeCategory in XmlNodeRoot.ChildNodes)
                     {
-                        foreach (XmlNode XmlNodeInIn in XmlNodeIn.ChildNodes)
+                        foreach (XmlNode XmlNodeMainWordItem in XmlNodeCategory.ChildNodes)
                         {
                             // Message, LParam, WParam, Min and Max belong to the whole item, in
                             // any order, and go to every entry that its MainWords add.
                             SpeechMainWordClass ItemWerte = new SpeechMainWordClass();
                             int ErsterEintragIndex = SpeechMainWordList.Count();
-                            foreach (XmlNode XmlNode in XmlNodeInIn.ChildNodes)
+                            foreach (XmlNode XmlNodeItemChild in XmlNodeMainWordItem.ChildNodes)
                             {
-                                if (NodeName_WS7V5_MainWord == XmlNode.Name)
+                                if (NodeName_WS7V5_MainWord == XmlNodeItemChild.Name)
                                 {
                                     // Each MainWord adds its own entry, so one item with three
                                     // MainWords gives three entries.
                                     SpeechMainWordList.Add(new SpeechMainWordClass());
-                                    SpeechMainWordList[SpeechMainWordList.Count() - 1].MainWordStr = XmlNode.InnerText;
+                                    SpeechMainWordList[SpeechMainWordList.Count() - 1].MainWordStr = XmlNodeItemChild.InnerText;
                                 }
-                                else if (NodeName_WS7V5_Message == XmlNode.Name)
+                                else if (NodeName_WS7V5_Message == XmlNodeItemChild.Name)
                                 {
-                                    ItemWerte.MessageWordStr = XmlNode.InnerText;
+                                    ItemWerte.MessageWordStr = XmlNodeItemChild.InnerText;
                                 }
-                                else if (NodeName_LParam == XmlNode.Name)
+                                else if (NodeName_LParam == XmlNodeItemChild.Name)
                                 {
                                     // If the text is not a valid uint (empty, negative, too
                                     // large), the field keeps its earlier value.
-                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                    if (uint.TryParse(XmlNodeItemChild.InnerText, out RetUintValue))
                                     {
                                         ItemWerte.LParam = RetUintValue;
                                     }
                                 }
-                                else if (NodeName_WParam == XmlNode.Name)
+                                else if (NodeName_WParam == XmlNodeItemChild.Name)
                                 {
-                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                    if (uint.TryParse(XmlNodeItemChild.InnerText, out RetUintValue))
                                     {
                                         ItemWerte.WParam = RetUintValue;
                                     }
                                 }
-                                else if (NodeName_Min == XmlNode.Name)
+                                else if (NodeName_Min == XmlNodeItemChild.Name)
                                 {
-                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                    if (uint.TryParse(XmlNodeItemChild.InnerText, out RetUintValue))
                                     {
                                         ItemWerte.BereichMin = RetUintValue;
                                     }
                                 }
-                                else if (NodeName_Max == XmlNode.Name)
+                                else if (NodeName_Max == XmlNodeItemChild.Name)
                                 {                                    
-                                    if (uint.TryParse(XmlNode.InnerText, out RetUintValue))
+                                    if (uint.TryParse(XmlNodeItemChild.InnerText, out RetUintValue))
                                     {
                                         ItemWerte.BereichMax = RetUintValue;
                                     }
