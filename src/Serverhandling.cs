@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.IO;
 using System.Threading;
-using System.Diagnostics;
 
 namespace WebServerWpf_1
 {
